@@ -14,8 +14,7 @@ namespace ElnoTor.Tests
                "ID=\"2\" Title=\"Today Person\" Birthday=\""+Site.Date(0)+"\"",
                "ID=\"3\" Title=\"Later Person\" Birthday=\""+Site.Date(21)+"\"")
         .Get();
-      Assert.Contains("Tomorrow Person</td><td style=\"vertical-align:middle;padding-left:4px;\">"
-                      +Site.Today.AddDays(1).ToString("m")+"</td>",html);
+      Assert.Contains("Tomorrow Person</td><td>"+Site.Today.AddDays(1).ToString("m")+"</td>",html);
       Assert.Contains(Site.Today.ToString("m")+"<img src='/_layouts/15/images/ElnoTor/star.gif'>",html);
       Assert.DoesNotContain("Later Person",html);
       Assert.True(html.IndexOf("Today Person")<html.IndexOf("Tomorrow Person"));

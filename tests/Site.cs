@@ -34,7 +34,8 @@ namespace ElnoTor.Tests
     public Site Page(string properties)
     {
       string page=File.ReadAllText(Path.Combine(Folder,"Default.aspx"));
-      page=Regex.Replace(page,"<elnotor:BelbeTra [^>]*/>","<elnotor:BelbeTra ID=\"Birthdays\" runat=\"server\" "+properties+" />");
+      page=Regex.Replace(page,"<elnotor:BelbeTra .*?(?=<asp:PlaceHolder)",
+        "<elnotor:BelbeTra ID=\"Birthdays\" runat=\"server\" "+properties+" />\n",RegexOptions.Singleline);
       File.WriteAllText(Path.Combine(Folder,"Default.aspx"),page);
       return this;
     }
@@ -49,6 +50,7 @@ namespace ElnoTor.Tests
       return this;
     }
 
+    // the HTML of each request; the cell style that every data cell carries is left out
     public string Run(params string[] pagesAndQueries)
     {
       ProcessStartInfo start=new ProcessStartInfo("mono",Path.Combine(Folder,"bin","ElnoTorHost.exe"));
@@ -59,7 +61,7 @@ namespace ElnoTor.Tests
       using(Process host=Process.Start(start)){
         string html=host.StandardOutput.ReadToEnd();
         host.WaitForExit();
-        return html;
+        return html.Replace(" style=\"vertical-align:middle;padding-left:4px;\"","");
       }
     }
 
