@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 namespace ElnoTor.Tests
@@ -18,6 +19,20 @@ namespace ElnoTor.Tests
       Assert.Contains(Site.Today.ToString("m")+"<img src='/_layouts/15/images/ElnoTor/star.gif'>",html);
       Assert.DoesNotContain("Later Person",html);
       Assert.True(html.IndexOf("Today Person")<html.IndexOf("Tomorrow Person"));
+    }
+
+    [Fact]
+    public void CalculatedAndLeapDayBirthdaysGreetingAndDateFormat()
+    {
+      Site site=new Site().Items(
+        "ID=\"1\" Title=\"Calculated Person\" Birthday=\"datetime;#"+Site.Date(0)+" 00:00:00\"",
+        "ID=\"2\" Title=\"Leap Person\" Birthday=\"datetime;#1988-02-29 00:00:00\"");
+      string list=Path.Combine(site.Folder,"App_Data","Employees.xml");
+      File.WriteAllText(list,File.ReadAllText(list).Replace("\"Birthday\" Type=\"DateTime\"","\"Birthday\" Type=\"Calculated\""));
+      string html=site.Page("ListName=\"Employees\" Template=\"Title;Birthday\" DaysToShow=\"366\" Options=\"greeting=Happy Birthday!|dateformat=dd.MM.\"").Get();
+      Assert.Contains("Calculated Person</td><td>Happy Birthday!</td>",html);
+      Assert.Contains("Leap Person</td><td>29.02.</td>",html);
+      Assert.DoesNotContain("Error",html);
     }
   }
 }
