@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Xunit;
 
 namespace ElnoTor.Tests
@@ -26,9 +25,7 @@ namespace ElnoTor.Tests
     {
       Site site=new Site().Items(
         "ID=\"1\" Title=\"Calculated Person\" Birthday=\"datetime;#"+Site.Date(0)+" 00:00:00\"",
-        "ID=\"2\" Title=\"Leap Person\" Birthday=\"datetime;#1988-02-29 00:00:00\"");
-      string list=Path.Combine(site.Folder,"App_Data","Employees.xml");
-      File.WriteAllText(list,File.ReadAllText(list).Replace("\"Birthday\" Type=\"DateTime\"","\"Birthday\" Type=\"Calculated\""));
+        "ID=\"2\" Title=\"Leap Person\" Birthday=\"datetime;#1988-02-29 00:00:00\"").Field("Birthday","Calculated");
       string html=site.Page("ListName=\"Employees\" Template=\"Title;Birthday\" DaysToShow=\"366\" Options=\"greeting=Happy Birthday!|dateformat=dd.MM.\"").Get();
       Assert.Contains("Calculated Person</td><td>Happy Birthday!</td>",html);
       Assert.Contains("Leap Person</td><td>29.02.</td>",html);

@@ -50,6 +50,21 @@ namespace ElnoTor.Tests
       return this;
     }
 
+    // a field added to the Employees list; a field of the same name is replaced
+    public Site Field(string name,string type)
+    {
+      string file=Path.Combine(Folder,"App_Data","Employees.xml");
+      File.WriteAllText(file,File.ReadAllText(file).Replace("</List>","  <Field Name=\""+name+"\" Type=\""+type+"\" />\n</List>"));
+      return this;
+    }
+
+    public Site AppSetting(string key,string value)
+    {
+      string file=Path.Combine(Folder,"web.config");
+      File.WriteAllText(file,File.ReadAllText(file).Replace("<appSettings>","<appSettings><add key=\""+key+"\" value=\""+value+"\" />"));
+      return this;
+    }
+
     // the HTML of each request; the cell style that every data cell carries is left out
     public string Run(params string[] pagesAndQueries)
     {
