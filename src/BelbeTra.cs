@@ -549,6 +549,7 @@ namespace ElnoTor
       try{
         gv.PageIndex = e.NewPageIndex;
         gv.PageSize = _RowLimit;
+        gv.DataBind();
       }
       catch(Exception x){lit+="<br>Page Index Error:"+x.Message;}
     }

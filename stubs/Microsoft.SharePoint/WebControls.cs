@@ -11,6 +11,17 @@ namespace Microsoft.SharePoint.WebControls
 {
   public class SPGridView : GridView
   {
+    // SharePoint's own pager template shows no page links; a page sets PagerTemplate to null for them
+    private class NoPagerLinks : ITemplate
+    {
+      public void InstantiateIn(Control container) { }
+    }
+
+    public SPGridView()
+    {
+      PagerTemplate=new NoPagerLinks();
+    }
+
     public bool AllowGrouping{ get; set; }
     public bool AllowGroupCollapse{ get; set; }
     public bool DisplayGroupFieldName{ get; set; }
