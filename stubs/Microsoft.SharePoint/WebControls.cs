@@ -22,6 +22,8 @@ namespace Microsoft.SharePoint.WebControls
       PagerTemplate=new NoPagerLinks();
     }
 
+    private bool creatingRows;
+
     public bool AllowGrouping{ get; set; }
     public bool AllowGroupCollapse{ get; set; }
     public bool DisplayGroupFieldName{ get; set; }
@@ -43,10 +45,19 @@ namespace Microsoft.SharePoint.WebControls
       }
     }
 
+    // as in ASP.NET, the header row is made and bound even when it is not shown (Mono's GridView
+    // leaves it out); ShowHeader then hides it
+    public override bool ShowHeader{
+      get { return creatingRows || base.ShowHeader; }
+      set { base.ShowHeader=value; }
+    }
+
     // a group heading row goes before each data row whose group field value differs from the last
     protected override int CreateChildControls(IEnumerable dataSource,bool dataBinding)
     {
+      creatingRows=true;
       int count=base.CreateChildControls(dataSource,dataBinding);
+      creatingRows=false;
       if(AllowGrouping && dataBinding && Controls.Count>0){
         Table table=(Table)Controls[0];
         string last=null;
