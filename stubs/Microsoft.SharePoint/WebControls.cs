@@ -1,5 +1,6 @@
 // Stand-in for the SharePoint server API (Microsoft.SharePoint.WebControls): SPGridView is a
-// GridView that can group its rows, and CssRegistration puts a stylesheet link into the page head.
+// GridView that can group its rows (and makes up for what Mono's GridView leaves out), and
+// CssRegistration puts a stylesheet link into the page head.
 using System;
 using System.Collections;
 using System.Web;
@@ -11,6 +12,8 @@ namespace Microsoft.SharePoint.WebControls
 {
   public class SPGridView : GridView
   {
+    private bool creatingRows;
+
     // SharePoint's own pager template shows no page links; a page sets PagerTemplate to null for them
     private class NoPagerLinks : ITemplate
     {
@@ -21,8 +24,6 @@ namespace Microsoft.SharePoint.WebControls
     {
       PagerTemplate=new NoPagerLinks();
     }
-
-    private bool creatingRows;
 
     public bool AllowGrouping{ get; set; }
     public bool AllowGroupCollapse{ get; set; }

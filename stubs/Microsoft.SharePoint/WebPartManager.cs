@@ -1,4 +1,5 @@
-// Stand-in for the Web Parts manager that SharePoint pages carry (Mono's System.Web has none).
+// Stand-in for the SharePoint server API's page side: the Web Parts manager that SharePoint pages
+// carry (Mono's System.Web has none).
 // The display mode comes from the request's DisplayMode parameter (Edit, Design), as SharePoint's
 // page URLs give it; without one the page is browsed.
 using System;
