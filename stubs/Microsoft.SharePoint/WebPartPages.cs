@@ -58,12 +58,13 @@ namespace Microsoft.SharePoint.WebPartPages
     protected override void OnInit(EventArgs e)
     {
       base.OnInit(e);
-      if(File.Exists(PersonalizationFile)){
-        foreach(string line in File.ReadAllLines(PersonalizationFile)){
-          int eq=line.IndexOf('=');
-          saved[line.Substring(0,eq)]=line.Substring(eq+1);
-          PropertyDescriptor p=TypeDescriptor.GetProperties(this)[line.Substring(0,eq)];
-          p.SetValue(this,p.Converter.ConvertFromInvariantString(line.Substring(eq+1)));
+      string file=PersonalizationFile;
+      if(File.Exists(file)){
+        PropertyDescriptorCollection properties=TypeDescriptor.GetProperties(this);
+        foreach(string line in File.ReadAllLines(file)){
+          string name=line.Substring(0,line.IndexOf('='));
+          saved[name]=line.Substring(name.Length+1);
+          properties[name].SetValue(this,properties[name].Converter.ConvertFromInvariantString(saved[name]));
         }
       }
       loaded=PersonalizableValues();
