@@ -747,6 +747,7 @@ namespace ElnoTor
                     dt=dt.AddDays(dateOffset);
                   }
                   e.Row.Cells[colOfs].Text=String.Format("{0:"+fmt+"}",dt);
+                  if(fieldTemplate!=_Template){e.Row.Cells[colOfs].Text=SPHttpUtility.HtmlEncode(e.Row.Cells[colOfs].Text);}
                   
                   if(dt.Month==siteNow.Month && dt.Day==siteNow.Day){
                     //  E-MAIL..
@@ -770,6 +771,7 @@ namespace ElnoTor
                   fmt=dateFormat;
                   if(!String.IsNullOrEmpty(dateFmt[i])){fmt=dateFmt[i];}
                   e.Row.Cells[colOfs].Text=String.Format("{0:"+fmt+"}",dt);
+                  if(fieldTemplate!=_Template){e.Row.Cells[colOfs].Text=SPHttpUtility.HtmlEncode(e.Row.Cells[colOfs].Text);}
                   if(_ViewOption==ViewOptions.Yearly_Anniversaries
                      || (_ViewOption==ViewOptions.Every_N_Years_Anniversaries
                          && groupBy!="years"))
@@ -938,6 +940,8 @@ namespace ElnoTor
                 if(formats[i].StartsWith("="))
                 {
                   string ex=formats[i].Substring(1);
+                  // a template from the query string is text, not markup
+                  if(fieldTemplate!=_Template){ex=SPHttpUtility.HtmlEncode(ex);}
                   bool resultEmpty=cellText=="&nbsp;";
                   ex=ex.Replace("{v}",cellText);
                   for(int k=0;k<myTable.Columns.Count;k++)
@@ -1726,6 +1730,7 @@ namespace ElnoTor
             datacolumn.HeaderText = "";
           } else {
             datacolumn.HeaderText =headers[i];
+            if(fieldTemplate!=_Template){datacolumn.HeaderText=SPHttpUtility.HtmlEncode(headers[i]);}
           }
           gv.Columns.Add(datacolumn);
         }

@@ -17,6 +17,10 @@ namespace ElnoTor.Tests
                       +"<td style=\"vertical-align:middle;padding-left:4px;font-weight:bold\">12.01.</td><td>In Sales since March 01</td>",html);
       Assert.DoesNotContain("<td>March 01</td>",html);
       Assert.True(html.IndexOf("In Sales")<html.IndexOf("In Management") && html.IndexOf("In Management")<html.IndexOf("In IT"));
+
+      string query=new Site().Page(Year+"ShowHeaderRow=\"true\" Template=\"Title\"").Get("template="+Uri.EscapeDataString("Title|Fish & Chips={v} & co"));
+      Assert.Contains("<td align=\"left\">Fish &amp; Chips</td>",query);
+      Assert.Contains("<td>Anna Berg &amp; co</td>",query);
     }
 
     [Fact]
