@@ -602,7 +602,7 @@ namespace ElnoTor
               }
             }
           }
-          if(HttpContext.Current.Request.QueryString["aeflush"]!=null){
+          if(HttpContext.Current.Request.QueryString["aeflush"]!=null && SPContext.Current.Web.UserIsWebAdmin){
             sendEmails=true;
           }
           if(trace){dmp+="/"+sendEmails;}
@@ -610,7 +610,7 @@ namespace ElnoTor
         } else {
           LogEvent("MailCheck:"+sendEmails);
         }
-        if(this.Page.Request.QueryString["emails"]=="1"){
+        if(this.Page.Request.QueryString["emails"]=="1" && SPContext.Current.Web.UserIsWebAdmin){
           sendEmails=true;
         }
 
@@ -1025,7 +1025,7 @@ namespace ElnoTor
       if(disabled){return;}
       
       dmp+="<li><b>CreateChildControls</b>";
-      if(HttpContext.Current.Request.QueryString["aetrace"]!=null)
+      if(HttpContext.Current.Request.QueryString["aetrace"]!=null && SPContext.Current.Web.UserIsWebAdmin)
       {
         aetrace=int.Parse(HttpContext.Current.Request.QueryString["aetrace"]);
         trace=true;
@@ -1259,7 +1259,7 @@ namespace ElnoTor
       if(disabled){return;}
       dmp+="<li><b>OnLoad</b>";
       
-      if(HttpContext.Current.Request.QueryString["aetrace"]!=null)
+      if(HttpContext.Current.Request.QueryString["aetrace"]!=null && SPContext.Current.Web.UserIsWebAdmin)
       {
         aetrace=int.Parse(HttpContext.Current.Request.QueryString["aetrace"]);
         trace=true;

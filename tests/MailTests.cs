@@ -47,17 +47,17 @@ namespace ElnoTor.Tests
     }
 
     [Fact]
-    public void MailGoesOutOnceADayUnlessForcedAndNeverWhileEditing()
+    public void MailGoesOutOnceADayUnlessAnAdminForcesItAndNeverWhileEditing()
     {
       Site site=Birthdays("EmailTemplate=\"Hi {Title}\" MailColumn=\"Email\" Tester=\"test@example.com/notest\"");
+      site.LogonUser="example\\carl";
       site.Run("Default.aspx","DisplayMode=Edit","Default.aspx","DisplayMode=Design&emails=1");
       Assert.Empty(Mails(site));
-      site.Run("Default.aspx","","Default.aspx","");
-      Assert.Single(Mails(site));
-      site.Run("Default.aspx","","Default.aspx","aeflush=1");
+      site.Run("Default.aspx","","Default.aspx","aeflush=1","Default.aspx","emails=1");
       Assert.Equal(3,Mails(site).Length);
-      site.Run("Default.aspx","","Default.aspx","emails=1");
-      Assert.Equal(5,Mails(site).Length);
+      site.LogonUser="example\\anna";
+      site.Run("Default.aspx","","Default.aspx","aeflush=1","Default.aspx","emails=1");
+      Assert.Equal(4,Mails(site).Length);
     }
   }
 }

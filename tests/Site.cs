@@ -10,6 +10,9 @@ namespace ElnoTor.Tests
   {
     public static readonly DateTime Today=DateTime.Today;
     public readonly string Folder=Path.Combine(Path.GetTempPath(),"elnotor-"+Guid.NewGuid().ToString("N"));
+    // the account the requests are signed in as (the example's User Information List makes example\carl
+    // a site admin); empty for an anonymous visitor
+    public string LogonUser="";
 
     public Site()
     {
@@ -73,6 +76,7 @@ namespace ElnoTor.Tests
       start.UseShellExecute=false;
       start.RedirectStandardOutput=true;
       start.EnvironmentVariables["MONO_IOMAP"]="all";
+      start.EnvironmentVariables["LOGON_USER"]=LogonUser;
       using(Process host=Process.Start(start)){
         string html=host.StandardOutput.ReadToEnd();
         host.WaitForExit();

@@ -94,6 +94,8 @@ namespace ElnoTor.Tests
     public void TraceLogAndDisableSwitches()
     {
       Site site=new Site().Page(Year+"Template=\"Title;Birthday\" Options=\"log=1\"");
+      Assert.DoesNotContain("<li><b>OnLoad</b>",site.Get("aetrace=300"));
+      site.LogonUser="example\\carl";
       string onlyTrace=site.Get("aetrace=150");
       Assert.Contains("<li><b>PopulateData</b>",onlyTrace);
       Assert.DoesNotContain("Anna Berg",onlyTrace);

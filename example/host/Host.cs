@@ -28,6 +28,14 @@ namespace ElnoTor.Example
         if(!virtualPath.Contains("\\")){return base.MapPath(virtualPath);}
         return base.MapPath(virtualPath.Replace('\\','/')).Replace('/','\\');
       }
+
+      // as Windows sign-in gives it to IIS, the account that the LOGON_USER environment variable
+      // names is signed in; without it the visitor is anonymous
+      public override string GetServerVariable(string name)
+      {
+        if(name=="LOGON_USER"){return Environment.GetEnvironmentVariable("LOGON_USER");}
+        return base.GetServerVariable(name);
+      }
     }
 
     public static void Main(string[] args)

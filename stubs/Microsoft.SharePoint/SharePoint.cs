@@ -91,6 +91,18 @@ namespace Microsoft.SharePoint
     public SPList SiteUserInfoList{ get { return Lists["User Information List"]; } }
     public SPRegionalSettings RegionalSettings{ get { return new SPRegionalSettings(); } }
 
+    // the signed-in account (the server's LOGON_USER) administers the web when the User Information
+    // List marks it IsSiteAdmin; an anonymous visitor does not
+    public bool UserIsWebAdmin{
+      get {
+        string account=HttpContext.Current.Request.ServerVariables["LOGON_USER"];
+        foreach(SPListItem user in SiteUserInfoList.Items){
+          if(!string.IsNullOrEmpty(account) && account.Equals(user["Name"]) && true.Equals(user["IsSiteAdmin"])){return true;}
+        }
+        return false;
+      }
+    }
+
     public void Dispose() { }
   }
 
