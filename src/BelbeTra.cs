@@ -931,7 +931,7 @@ namespace ElnoTor
                   if(trace){dmp+="<br>ID="+linkID;}
                   if(SPVersion>=14)
                   {
-                    string x="onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'"+detailURL+"?ID="+linkID+"', title:'Details - "+cellText+"'})}tdql1();\" href=\"#\">";
+                    string x="onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'"+detailURL+"?ID="+linkID+"', title:'Details - "+SPHttpUtility.HtmlEncode(HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlDecode(cellText)))+"'})}tdql1();\" href=\"#\">";
                     e.Row.Cells[colOfs].Text="<a "+x+cellText+"</a>";
                   } else {
                     e.Row.Cells[colOfs].Text="<a href='"+detailURL+"?ID="+linkID+"'>"+cellText+"</a>";

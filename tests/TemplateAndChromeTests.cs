@@ -44,10 +44,10 @@ namespace ElnoTor.Tests
     public void LinkCellsShowPresenceMailVisitDetailsAndUsers()
     {
       string html=new Site().Field("Homepage","URL")
-        .Items("ID=\"7\" Title=\"Anna\" Birthday=\""+Site.Date(1)+"\" Email=\"anna@example.com\" Homepage=\"http://intranet/anna, Anna\" Manager=\"2;#Carl Dahl\"")
+        .Items("ID=\"7\" Title=\"Anna O&apos;Neil\" Birthday=\""+Site.Date(1)+"\" Email=\"anna@example.com\" Homepage=\"http://intranet/anna, Anna\" Manager=\"2;#Carl Dahl\"")
         .AppSetting("AEBD_Visit","Go")
         .Page(Year+"Template=\"Title;Email;Presence;Homepage;Manager/user\" DetailsField=\"Title\" Options=\"subject=Hi|userdetails=JobTitle\"").Get();
-      Assert.Contains("url:'http://127.0.0.1/Lists/Employees/DispForm.aspx?ID=7', title:'Details - Anna'",html);
+      Assert.Contains("url:'http://127.0.0.1/Lists/Employees/DispForm.aspx?ID=7', title:'Details - Anna O\\u0027Neil'",html);
       Assert.Contains("<a href='mailto:anna@example.com?subject=Hi'><img src='/_layouts/15/images/ElnoTor/email.png' hspace=9 border=0></a>",html);
       Assert.Contains("sip='anna@example.com'",html);
       Assert.Contains("<td><a href='http://intranet/anna'>Go&hellip;</a></td>",html);
