@@ -633,14 +633,16 @@ namespace ElnoTor
           dmp+="<li>Web Part Manager Error: "+ex.Message;
         }
         if(trace){dmp+="<li>Update Mail Cache..";}
-        HttpContext.Current.Cache.Insert(
-          mailCacheKey,
-          today.Year
-          +"-"+today.Month
-          +"-"+today.Day,
-          null,
-          DateTime.Now.AddHours(24d),
-          System.TimeSpan.Zero);
+        if(sendEmails){
+          HttpContext.Current.Cache.Insert(
+            mailCacheKey,
+            today.Year
+            +"-"+today.Month
+            +"-"+today.Day,
+            null,
+            DateTime.Now.AddHours(24d),
+            System.TimeSpan.Zero);
+        }
         if(trace){dmp+="<li>Send E-Mails="+sendEmails;}
       }
       else if (e.Row.RowType == DataControlRowType.DataRow)
@@ -1129,6 +1131,7 @@ namespace ElnoTor
       if(trace){dmp+="<li>SP Version="+SPVersion+"|Build="+SPBuild;}
       
       wpID=ID;
+      mailCacheKey+=Page.Request.Path+"|"+wpID;
       layoutsPath = System.Web.HttpContext.Current.Server.MapPath("~\\_layouts");
       LogEvent("trace started..");
 

@@ -47,17 +47,20 @@ namespace ElnoTor.Tests
     }
 
     [Fact]
-    public void MailGoesOutOnceADayUnlessAnAdminForcesItAndNeverWhileEditing()
+    public void MailGoesOutOnceADayForEachPartUnlessAnAdminForcesItAndNeverWhileEditing()
     {
       Site site=Birthdays("EmailTemplate=\"Hi {Title}\" MailColumn=\"Email\" Tester=\"test@example.com/notest\"");
+      File.Copy(Path.Combine(site.Folder,"Default.aspx"),Path.Combine(site.Folder,"Other.aspx"));
       site.LogonUser="example\\carl";
       site.Run("Default.aspx","DisplayMode=Edit","Default.aspx","DisplayMode=Design&emails=1");
       Assert.Empty(Mails(site));
+      site.Run("Default.aspx","DisplayMode=Edit","Default.aspx","","Default.aspx","","Other.aspx","");
+      Assert.Equal(2,Mails(site).Length);
       site.Run("Default.aspx","","Default.aspx","aeflush=1","Default.aspx","emails=1");
-      Assert.Equal(3,Mails(site).Length);
+      Assert.Equal(5,Mails(site).Length);
       site.LogonUser="example\\anna";
       site.Run("Default.aspx","","Default.aspx","aeflush=1","Default.aspx","emails=1");
-      Assert.Equal(4,Mails(site).Length);
+      Assert.Equal(6,Mails(site).Length);
     }
   }
 }
