@@ -1948,9 +1948,9 @@ namespace ElnoTor
       {
         int fi = aeHeader.IndexOf("{fa-");
         int se = aeHeader.IndexOf("}",fi+4);
-        string faName = aeHeader.Substring(fi+1, se-fi-1);
         if(se>0)
         {
+          string faName = aeHeader.Substring(fi+1, se-fi-1);
           aeHeader = aeHeader.Replace("{"+faName+"}","<i style='"+fontAwesomeStyle+"' class='fa "+faName+"' aria-hidden='true'></i>");
         }
       }

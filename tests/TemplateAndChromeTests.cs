@@ -75,6 +75,7 @@ namespace ElnoTor.Tests
       string query=site.Get("header=Fish%20%26%20Chips&headerheight=20");
       Assert.Contains("<div class=AEBDheader style='padding:5px; height:20px; background-image: url(/img/head.png)'>Fish &amp; Chips</div>",query);
       Assert.DoesNotContain("Today is",site.Get("wp=1"));
+      Assert.Contains("'>Birthdays {fa-birthday-cake</div>",site.Get("header=Birthdays%20%7Bfa-birthday-cake"));
     }
 
     [Fact]
