@@ -478,6 +478,7 @@ namespace ElnoTor
 			for (int i = 0; i < myTable.Columns.Count-1; i++)
 			{
         r=cells[i].Text;
+        if(gv.AllowGrouping){r=cells[i+1].Text;}
         if(i==0){testPrefix=r;}
         if(i==1){testPrefix+=","+r;}
         int p = r.IndexOf(";#");
@@ -687,7 +688,7 @@ namespace ElnoTor
                         if (s.Contains("{" + myTable.Columns[n0] + "}"))
                         {
                           s = s.Replace("{" + myTable.Columns[n0] + "}",
-                            e.Row.Cells[n0].Text);
+                            e.Row.Cells[n0+colOfs-i].Text);
                         }
                       }
                     }
@@ -871,6 +872,7 @@ namespace ElnoTor
                       {
                         SPSite site=new SPSite(siteUrl);
                         SPWeb web=site.OpenWeb();
+                        try{
                         SPList userInfoList = web.SiteUserInfoList;
                         SPListItem item = userInfoList.Items.GetItemById (userID);
                         cellText="";
@@ -898,8 +900,11 @@ namespace ElnoTor
                           }
                         }
                         cellText="<table border=0><tr>"+cellText+"</td></tr></table>";
+                        }
+                        finally{
                         web.Dispose();
                         site.Dispose();
+                        }
                       });
                       SPSecurity.RunWithElevatedPrivileges(dosomething);
                     } else {
@@ -929,7 +934,7 @@ namespace ElnoTor
                 }
                 if(myTable.Columns[i].ColumnName==_DetailsField)
                 {
-                  string linkID=e.Row.Cells[myTable.Columns.Count-2].Text;
+                  string linkID=e.Row.Cells[columns.Length-1+colOfs-i].Text;
                   if(trace){dmp+="<br>ID="+linkID;}
                   if(SPVersion>=14)
                   {
@@ -950,7 +955,7 @@ namespace ElnoTor
                   {
                     if(ex.Contains("{"+myTable.Columns[k].ColumnName+"}"))
                     {
-                      b=k;
+                      b=k+colOfs-i;
                       string x1=e.Row.Cells[b].Text;
                       if(x1!="&nbsp;")
                       {
@@ -1505,7 +1510,7 @@ namespace ElnoTor
               uint fd=SPContext.Current.Web.RegionalSettings.FirstDayOfWeek;
               uint today=(uint)siteToday.DayOfWeek;
               if(trace){dmp+="<li>First Day of week="+fd+";Today="+today;}
-              fromDate=siteToday.AddDays(-today);
+              fromDate=siteToday.AddDays(-((today+7-fd)%7));
               toDate=fromDate.AddDays(6);
             }
             DateTime recDateTime=siteToday;
@@ -1523,10 +1528,12 @@ namespace ElnoTor
             if(trace){dmp+="<li>Anniversary Column="+anniversaryColumn+"<li>Anniversary Type="+_ViewOption+"|"+_AnniversaryYears;}
             if(_ViewOption!=ViewOptions.Birthdays && !anniversaryOK){
               lit+="Anniversary Column not found: "+anniversaryColumn;
+              if(!string.IsNullOrEmpty(_SiteName)){if(dispose){site.Dispose();}web.Dispose();}
               return;
             }
             if(_ViewOption==ViewOptions.Birthdays && !birthDayOK){
               lit+="Birthday Column not found: "+birthdayColumn;
+              if(!string.IsNullOrEmpty(_SiteName)){if(dispose){site.Dispose();}web.Dispose();}
               return;
             }
             foreach(SPListItem item in coll){
