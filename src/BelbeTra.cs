@@ -962,12 +962,12 @@ namespace ElnoTor
                         resultEmpty=false;
                         if(myTable.Columns[k].ColumnName==birthdayColumn)
                         {
-                          DateTime dt0=DateTime.Parse(x1);
+                          DateTime dt0=(DateTime)((DataRowView)e.Row.DataItem)[k];
                           x1=String.Format("{0:"+dateFormat+"}",dt0);
                         }
                         else if(myTable.Columns[k].ColumnName==anniversaryColumn)
                         {
-                          DateTime dt0=DateTime.Parse(x1);
+                          DateTime dt0=(DateTime)((DataRowView)e.Row.DataItem)[k];
                           x1=String.Format("{0:"+dateFormat+"}",dt0.AddYears(_AnniversaryYears));
                           if(_ViewOption==ViewOptions.Yearly_Anniversaries
                              || _ViewOption==ViewOptions.Every_N_Years_Anniversaries)

@@ -11,10 +11,10 @@ namespace ElnoTor.Tests
     public void FieldTemplateHidesWrapsSortsStylesFormatsAndComputesColumns()
     {
       string html=new Site().Page(Year+"ShowHeaderRow=\"true\" "
-        +"Template=\"!HireDate;^Title|Name:color:red;Birthday:font-weight:bold~dd.MM.;**Department=In {v} since {HireDate}\"").Get();
+        +"Template=\"!HireDate;^Title|Name:color:red;Birthday:font-weight:bold~dd.MM.;**Department=In {v} since {HireDate}, born {Birthday}\"").Get();
       Assert.Contains("<td align=\"left\">Name</td><td align=\"left\">Birthday</td><td align=\"left\">Department</td>",html);
       Assert.Contains("<td style=\"white-space:nowrap;vertical-align:middle;padding-left:4px;color:red\">Anna Berg</td>"
-                      +"<td style=\"vertical-align:middle;padding-left:4px;font-weight:bold\">12.01.</td><td>In Sales since March 01</td>",html);
+                      +"<td style=\"vertical-align:middle;padding-left:4px;font-weight:bold\">12.01.</td><td>In Sales since March 01, born January 12</td>",html);
       Assert.DoesNotContain("<td>March 01</td>",html);
       Assert.True(html.IndexOf("In Sales")<html.IndexOf("In Management") && html.IndexOf("In Management")<html.IndexOf("In IT"));
 
