@@ -96,8 +96,9 @@ namespace Microsoft.SharePoint
     public bool UserIsWebAdmin{
       get {
         string account=HttpContext.Current.Request.ServerVariables["LOGON_USER"];
+        if(string.IsNullOrEmpty(account)){return false;}
         foreach(SPListItem user in SiteUserInfoList.Items){
-          if(!string.IsNullOrEmpty(account) && account.Equals(user["Name"]) && true.Equals(user["IsSiteAdmin"])){return true;}
+          if(account.Equals(user["Name"]) && true.Equals(user["IsSiteAdmin"])){return true;}
         }
         return false;
       }
