@@ -447,14 +447,14 @@ namespace ElnoTor
     private void LogEvent(string message)
     {
       if(logging){
-        SPSecurity.CodeToRunElevated dosomething =new SPSecurity.CodeToRunElevated(delegate()
+        SPSecurity.CodeToRunElevated writeLogLine =new SPSecurity.CodeToRunElevated(delegate()
         {
           System.IO.StreamWriter writer = new 
             StreamWriter(layoutsPath+"\\aelog.txt",true);
           writer.WriteLine("AEBD "+DateTime.Now.ToString()+"|"+wpID+":"+message);
           writer.Close();
         });
-        SPSecurity.RunWithElevatedPrivileges(dosomething);
+        SPSecurity.RunWithElevatedPrivileges(writeLogLine);
       }
     }
     
@@ -867,7 +867,7 @@ namespace ElnoTor
                       author=cellText.Split(';');
                       userID= int.Parse(author[0]);
                       string siteUrl=SPContext.Current.Web.Url;
-                      SPSecurity.CodeToRunElevated dosomething =new SPSecurity.CodeToRunElevated(delegate()
+                      SPSecurity.CodeToRunElevated readUserInfo =new SPSecurity.CodeToRunElevated(delegate()
                       {
                         SPSite site=new SPSite(siteUrl);
                         SPWeb web=site.OpenWeb();
@@ -905,7 +905,7 @@ namespace ElnoTor
                         site.Dispose();
                         }
                       });
-                      SPSecurity.RunWithElevatedPrivileges(dosomething);
+                      SPSecurity.RunWithElevatedPrivileges(readUserInfo);
                     } else {
                       n=cellText.IndexOf(";#");
                     
