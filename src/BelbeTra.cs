@@ -971,21 +971,20 @@ namespace ElnoTor
                           if(_ViewOption==ViewOptions.Yearly_Anniversaries
                              || _ViewOption==ViewOptions.Every_N_Years_Anniversaries)
                           {
-                            int myr = DateTime.Now.Year
+                            int nbrYears = DateTime.Now.Year
                               - dt0.AddDays(-daysToShow).Year;
                             if (dt0.Date.Year != (dt0.AddDays(-daysToShow)).Year)
                             {
-                               myr--;
+                               nbrYears--;
                             }
-                            TimeSpan owt = DateTime.Today.Subtract(dt0);
-                            double days = owt.TotalDays;
+                            double days = DateTime.Today.Subtract(dt0).TotalDays;
                             if (trace) { dmp += "<li>Year Diff=" + (days / 365.25);}
-                            myr = (int)Math.Round((days / 365.25), 0);
+                            nbrYears = (int)Math.Round((days / 365.25), 0);
                             string lcl=localeString[0];
                             if(lcl!="none")
                             {
-                              if (myr != 1) { lcl = localeString[1]; }
-                              x1 += " <nobr>(" + myr
+                              if (nbrYears != 1) { lcl = localeString[1]; }
+                              x1 += " <nobr>(" + nbrYears
                               + " " + lcl + ")</nobr>";
                             }
                           }
@@ -1696,10 +1695,10 @@ namespace ElnoTor
                     if(_ViewOption==ViewOptions.Yearly_Anniversaries
                        || _ViewOption==ViewOptions.Every_N_Years_Anniversaries)
                     {
-                      int xnr=siteNow.Year-recVal.Year;
-                      string xls=localeString[1];
-                      if(xnr==1){xls=localeString[0];}
-                      row[groupBy]=xnr+" "+xls;
+                      int nbrYears=siteNow.Year-recVal.Year;
+                      string ls=localeString[1];
+                      if(nbrYears==1){ls=localeString[0];}
+                      row[groupBy]=nbrYears+" "+ls;
                     }
                   }
                   myTable.Rows.Add(row);
