@@ -1681,9 +1681,7 @@ namespace ElnoTor
                       } else if (col != "BDayInternal"
                                  && item[col]!=null)
                       {
-                        string s = item[col].ToString();
-                        
-                        row[columns[i]] = s;
+                        row[columns[i]] = item[col].ToString();
                       }
                     }
                     catch(Exception x){
